@@ -1,0 +1,18 @@
+namespace TelriNor.Contracts;
+
+/// <summary>
+/// A bounded list of active TCP connections with their owning process.
+/// <see cref="Truncated"/> indicates the connection count exceeded the cap
+/// and the returned list is a subset.
+///
+/// <see cref="Traffic"/> holds the real-time per-interface sample when one is
+/// available (see <see cref="TrafficSample"/>). <see cref="State"/> describes
+/// whether the connection list at least was read completely, not whether every
+/// optional piece (like the traffic sample) is present.
+/// </summary>
+public sealed record NetworkSnapshot(
+    DateTimeOffset CapturedAt,
+    string State,     // complete | partial | unavailable
+    bool Truncated,
+    List<NetworkConnection> Connections,
+    TrafficSample? Traffic = null);
