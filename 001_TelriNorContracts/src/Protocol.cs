@@ -50,8 +50,6 @@ public static class Protocol
     public static bool Valid(AgentEvent e) =>
         e.EventId != Guid.Empty && Kinds.Contains(e.Kind) && e.Kind switch
         {
-            "antivirus.health" => e.Status is "active" or "dangerous" or "unknown",
-            "firewall.health" => e.Status is "active" or "inactive" or "unknown",
             "mail.analysis" => e.Status is "dangerous" or "suspicious" or "incomplete" or "no-alerts",
             "agent.test" => e.Status == "simulation",
             "windows.logon" => e.Status == "failed",
@@ -73,20 +71,17 @@ public static class Protocol
 
     public static string Severity(AgentEvent e)
     {
-        // agent.test is checked first so simulations always grade "info", whatever their status. A
-        // disabled defender.event grades "low", although "disabled" alone would grade "high".
+        // agent.test is checked first so simulations always grade "info", whatever their status.
         // Statuses not listed below, such as "active", "baseline" or "no-alerts", grade "info".
         return e.Kind == "agent.test"
             ? "info"
-            : e.Kind == "defender.event" && e.Status == "disabled"
-                ? "low"
-                : e.Status switch
-                {
-                    "dangerous" or "inactive" or "detected" or "disabled" => "high",
-                    "attention" or "suspicious" or "changed" or "missing" => "medium",
-                    "incomplete" or "unknown" or "failed" => "low",
-                    _ => "info"
-                };
+            : e.Status switch
+            {
+                "dangerous" or "inactive" or "detected" or "disabled" => "high",
+                "attention" or "suspicious" or "changed" or "missing" => "medium",
+                "incomplete" or "unknown" or "failed" => "low",
+                _ => "info"
+            };
     }
 
     /// <summary>
