@@ -89,7 +89,7 @@ public sealed class WindowsInventory
         var captured = DateTimeOffset.UtcNow;
         var rows = OperatingSystem.IsWindows() ? Connections(ct) : null;
         var readings = new List<NicCounters>();
-        var partialTraffic = false;
+        // An interface whose counters could not be read gives no rate on this call.
         try
         {
             foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
@@ -98,8 +98,8 @@ public sealed class WindowsInventory
                 readings.Add(new(nic.Id, nic.Name, nic.Speed >= 0 ? nic.Speed : null, statistics.BytesSent, statistics.BytesReceived));
             }
         }
-        catch (Exception ex) when (ex is NetworkInformationException or PlatformNotSupportedException) { partialTraffic = true; }
-        var sample = ct.IsCancellationRequested ? null : traffic.Observe(readings, Stopwatch.GetTimestamp(), Stopwatch.Frequency, partialTraffic).Sample;
+        catch (Exception ex) when (ex is NetworkInformationException or PlatformNotSupportedException) { }
+        var sample = ct.IsCancellationRequested ? null : traffic.Observe(readings, Stopwatch.GetTimestamp(), Stopwatch.Frequency).Sample;
         // State speaks of the connection list; where it could not be read at all, a traffic sample
         // alone makes the snapshot partial.
         var state = rows is null ? sample is null ? "unavailable" : "partial"
