@@ -1,8 +1,9 @@
 // Stands in for the central server, which is not part of this repository: it enrolls agents with a
 // one-time code and takes their events and telemetry, applying the contracts' server-side rules.
 // Devices are kept in memory only. Start it with
-//   dotnet run --project stubs/Central -- --Listen 127.0.0.1:5443 --Code <code> --Certificate central.pem
-// and start the agent with SSL_CERT_FILE set to that certificate file.
+//   dotnet run --project stubs/Central -- --Listen 127.0.0.1:5443 --Code <code> --Certificate /tmp/central.pem
+// (an absolute path: dotnet run starts it in its project folder) and start the agent with
+// SSL_CERT_FILE set to that certificate file.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

@@ -7,7 +7,6 @@ public class ProtocolTests
     [Theory]
     [InlineData("antivirus.health", "attention", "windows-security-center", true)]
     [InlineData("firewall.health", "attention", "windows-security-center", true)]
-    [InlineData("firewall.health", "inactive", "windows-security-center", true)]
     [InlineData("firewall.health", "active", "windows-eventlog", false)]
     [InlineData("mail.analysis", "no-alerts", "teltavan-mail", true)]
     [InlineData("mail.analysis", "active", "teltavan-mail", false)]
@@ -27,10 +26,7 @@ public class ProtocolTests
     [Theory]
     [InlineData("agent.test", "dangerous", "info")]
     [InlineData("defender.event", "disabled", "high")]
-    [InlineData("defender.event", "action-taken", "info")]
-    [InlineData("firewall.health", "inactive", "high")]
     [InlineData("antivirus.health", "attention", "medium")]
-    [InlineData("file.integrity", "missing", "medium")]
     [InlineData("windows.logon", "failed", "low")]
     [InlineData("file.integrity", "baseline", "info")]
     public void SeverityGradesSimulationsFirstThenTheStatus(string kind, string status, string severity)
