@@ -3,6 +3,7 @@ using TelriNor.Contracts;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using System.Net.Http.Json;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
@@ -71,9 +72,18 @@ public static class AgentState
     }
     /// <summary>
     /// LocalMachine scope lets any account on this computer decrypt the credential, including the
-    /// service account.
+    /// service account, so on Windows the file is created readable only by SYSTEM, LocalService and
+    /// the administrators.
     /// </summary>
-    public static void SaveCredential(string credential) => File.WriteAllBytes(Path.Combine(Root, "credential.bin"), ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(credential), null, DataProtectionScope.LocalMachine));
+    public static void SaveCredential(string credential)
+    {
+        var path = Path.Combine(Root, "credential.bin"); var data = ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(credential), null, DataProtectionScope.LocalMachine);
+        if (!OperatingSystem.IsWindows()) { File.WriteAllBytes(path, data); return; }
+        var security = new FileSecurity(); security.SetSecurityDescriptorSddlForm("D:P(A;;FA;;;SY)(A;;FA;;;BA)(A;;FA;;;LS)");
+        // The ACL is applied only to a file created here, so an older file is removed first.
+        File.Delete(path);
+        using var file = new FileInfo(path).Create(FileMode.CreateNew, FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, security); file.Write(data);
+    }
     public static string Credential() => System.Text.Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(Path.Combine(Root, "credential.bin")), null, DataProtectionScope.LocalMachine));
     public static AgentConfig Config() => JsonSerializer.Deserialize<AgentConfig>(File.ReadAllText(Path.Combine(Root, "agent.json")))!;
 }

@@ -112,7 +112,7 @@ public sealed class TelemetryCollector : BackgroundService
                 }
             }
             catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { break; }
-            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or JsonException
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or InvalidDataException or JsonException
                 or UnauthorizedAccessException or InvalidOperationException)
             {
                 log.LogWarning("Inventário indisponível neste ciclo. Não foram guardados conteúdos ou destinos em registos de diagnóstico.");

@@ -70,7 +70,7 @@ public static class WindowsUpdateProbe
    // Any exit code other than zero, or any byte on stderr, discards stdout even if it parses.
    if(child.ExitCode!=0||stderr.Result.Length!=0)return Unavailable();var parsed=ParseBounded(stdout.Result,DateTimeOffset.UtcNow);if(parsed is null)return Unavailable();return parsed;
   }catch(OperationCanceledException)when(!ct.IsCancellationRequested){return Unavailable();}
-  catch(Exception ex)when(ex is IOException or System.ComponentModel.Win32Exception or InvalidOperationException or UnauthorizedAccessException){return Unavailable();}
+  catch(Exception ex)when(ex is IOException or InvalidDataException or System.ComponentModel.Win32Exception or InvalidOperationException or UnauthorizedAccessException){return Unavailable();}
   }finally{if(started){try{if(!child.HasExited){child.Kill(false);await child.WaitForExitAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(2));}}catch(Exception ex)when(ex is System.ComponentModel.Win32Exception or InvalidOperationException or TimeoutException){}}}
  }
  /// <summary>
