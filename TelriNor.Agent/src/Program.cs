@@ -124,7 +124,7 @@ public sealed class Outbox(string root)
                     if (item is null || !Protocol.Valid(item)) { File.Move(file, file + ".invalid", true); continue; }
                     // Events older than 29 days are deleted rather than sent.
                     if (item.OccurredAt < DateTimeOffset.UtcNow.AddDays(-29)) { File.Delete(file); continue; }
-                    items.Add(item); if (items.Count >= 50) break;
+                    items.Add(item); if (items.Count >= Protocol.MaxBatch) break;
                 }
                 catch (JsonException) { File.Move(file, file + ".invalid", true); }
             }

@@ -100,9 +100,9 @@ public sealed class TelemetryCollector : BackgroundService
                     }
                     // Sections go as three separate reports in a fixed order; a failure skips the
                     // remaining ones, and continue still runs the finally delay.
-                    if (!await Submit(new(1, resources, null, null, null))) continue;
-                    if (!await Submit(new(1, null, null, network, null))) continue;
-                    if (software is not null && await Submit(new(1, null, software, null, null)))
+                    if (!await Submit(new(TelemetryProtocol.Version, resources, null, null, null))) continue;
+                    if (!await Submit(new(TelemetryProtocol.Version, null, null, network, null))) continue;
+                    if (software is not null && await Submit(new(TelemetryProtocol.Version, null, software, null, null)))
                     {
                         // An "unavailable" software snapshot that was accepted does not reset the
                         // six-hour timer, so another collection follows after 15 minutes.

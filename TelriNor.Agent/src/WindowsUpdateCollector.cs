@@ -26,7 +26,7 @@ public sealed class WindowsUpdateCollector(ILogger<WindowsUpdateCollector> log) 
             try
             {
                 var snapshot = await WindowsUpdateProbe.ReadIsolatedAsync(Environment.ProcessPath!, stoppingToken);
-                using var content = new ByteArrayContent(TelemetryCollector.SerializeBounded(new TelemetryReport(1, Updates: snapshot)));
+                using var content = new ByteArrayContent(TelemetryCollector.SerializeBounded(new TelemetryReport(TelemetryProtocol.Version, Updates: snapshot)));
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
                 using var response = await http.PostAsync("/api/agent/telemetry", content, stoppingToken);
                 if (response.IsSuccessStatusCode) next = TimeSpan.FromHours(6);

@@ -24,7 +24,7 @@ public static class WindowsUpdateProbe
   // before to one minute after now, and counts where only one side is present. Counts of 300 and
   // 300 pass one by one but fail the sum check of 600 against 500.
   if(value is null||value.State is not ("partial" or "unavailable")||value.CapturedAt<now.AddMinutes(-2)||value.CapturedAt>now.AddMinutes(1)||value.SecurityUpdates.GetValueOrDefault(0)>MaxUpdates||value.OtherUpdates.GetValueOrDefault(0)>MaxUpdates||value.SecurityUpdates.HasValue!=value.OtherUpdates.HasValue||((value.SecurityUpdates+value.OtherUpdates)??0)>MaxUpdates)return null;
-  var report=new TelemetryReport(1,null,null,null,value);if(!TelemetryProtocol.Valid(report,now))return null;
+  var report=new TelemetryReport(TelemetryProtocol.Version,null,null,null,value);if(!TelemetryProtocol.Valid(report,now))return null;
   // An "unavailable" snapshot must carry no counts and no reboot flag, so the two states stay
   // distinct for the receiver.
   return value.State=="unavailable"&&(value.SecurityUpdates.HasValue||value.OtherUpdates.HasValue||value.RebootRequired.HasValue)?null:value;}catch(JsonException){return null;}}

@@ -76,7 +76,7 @@ public sealed class Worker(ILogger<Worker> log, Outbox outbox) : BackgroundServi
                 {
                     var events = outbox.Take();
                     using var response = await http.PostAsJsonAsync("/api/agent/events",
-                        new EventBatch(1, "0.3.0", events), stoppingToken);
+                        new EventBatch(Protocol.Version, AgentState.Version, events), stoppingToken);
                     if (response.IsSuccessStatusCode)
                     {
                         var receipt = await response.Content.ReadFromJsonAsync<BatchReceipt>(stoppingToken);
