@@ -46,14 +46,14 @@ if (args.Contains("--simulate"))
     return;
 }
 if (!File.Exists(Path.Combine(AgentState.Root, "agent.json"))) throw new InvalidOperationException("Associe o agente através do instalador antes de o iniciar.");
-var host = Host.CreateApplicationBuilder(args);
-host.Services.AddWindowsService(o => o.ServiceName = "TelriNorAgent");
-host.Services.AddSingleton(new Outbox(Path.Combine(AgentState.Root, "outbox")));
-host.Services.AddHostedService<Worker>();
-host.Services.AddHostedService<SecurityCollector>();
-host.Services.AddHostedService<TelemetryCollector>();
-host.Services.AddHostedService<WindowsUpdateCollector>();
-await host.Build().RunAsync();
+var builder = Host.CreateApplicationBuilder(args);
+builder.Services.AddWindowsService(o => o.ServiceName = "TelriNorAgent");
+builder.Services.AddSingleton(new Outbox(Path.Combine(AgentState.Root, "outbox")));
+builder.Services.AddHostedService<Worker>();
+builder.Services.AddHostedService<SecurityCollector>();
+builder.Services.AddHostedService<TelemetryCollector>();
+builder.Services.AddHostedService<WindowsUpdateCollector>();
+await builder.Build().RunAsync();
 
 namespace TelriNor.Agent
 {

@@ -27,13 +27,13 @@ public sealed class TelemetryCollector : BackgroundService
             if (json.Length <= MaxSerializedBytes) return json;
             // Each trimmed section is marked truncated and partial; when neither list has entries
             // left, the report is rejected rather than sent too large.
-            if (report.Software is { Programs.Count: > 0 } count)
+            if (report.Software is { Programs.Count: > 0 } software)
             {
-                report = report with { Software = count with { Programs = count.Programs.Take(Math.Max(0, count.Programs.Count - 32)).ToList(), Truncated = true, State = "partial" } };
+                report = report with { Software = software with { Programs = software.Programs.Take(Math.Max(0, software.Programs.Count - 32)).ToList(), Truncated = true, State = "partial" } };
                 continue;
             }
-            if (report.Network is { Connections.Count: > 0 } connections)
-                report = report with { Network = connections with { Connections = connections.Connections.Take(Math.Max(0, connections.Connections.Count - 16)).ToList(), Truncated = true, State = "partial" } };
+            if (report.Network is { Connections.Count: > 0 } network)
+                report = report with { Network = network with { Connections = network.Connections.Take(Math.Max(0, network.Connections.Count - 16)).ToList(), Truncated = true, State = "partial" } };
             else throw new InvalidDataException("Telemetry exceeds the transport limit.");
         }
     }

@@ -41,8 +41,8 @@ public static class WindowsUpdateProbe
    updates=result.Updates;int count=(int)updates.Count;if(count<0||count>MaxUpdates){return new(captured,"partial",null,null,reboot,"local-cache");}
    // Category IDs are fetched only when severity alone does not classify the update. Each COM item
    // is released in its own finally, so a long loop does not pile up references.
-   for(int i=0;i<count;i++){if(deadline.Elapsed>TimeSpan.FromSeconds(15))return new(captured,"partial",null,null,reboot,"local-cache");dynamic? update=null,categories=null;try{update=updates.Item(i);string id=(string)update.MsrcSeverity;List<string> ids=[];if(!IsSecurity(id,[])){categories=update.Categories;int cc=(int)categories.Count;if(cc<0||cc>32)return new(captured,"partial",null,null,reboot,"local-cache");for(int j=0;j<cc;j++){dynamic? c=null;try{c=categories.Item(j);ids.Add((string)c.CategoryID);}finally{Release(c);}}}
-    if(IsSecurity(id,ids))security++;else other++;}finally{Release(categories);Release(update);}}
+   for(int i=0;i<count;i++){if(deadline.Elapsed>TimeSpan.FromSeconds(15))return new(captured,"partial",null,null,reboot,"local-cache");dynamic? update=null,categories=null;try{update=updates.Item(i);string severity=(string)update.MsrcSeverity;List<string> ids=[];if(!IsSecurity(severity,[])){categories=update.Categories;int categoryCount=(int)categories.Count;if(categoryCount<0||categoryCount>32)return new(captured,"partial",null,null,reboot,"local-cache");for(int j=0;j<categoryCount;j++){dynamic? c=null;try{c=categories.Item(j);ids.Add((string)c.CategoryID);}finally{Release(c);}}}
+    if(IsSecurity(severity,ids))security++;else other++;}finally{Release(categories);Release(update);}}
    return new(captured,"partial",security,other,reboot,"local-cache");
   }
   catch(Exception ex)when(ComFailure(ex))
