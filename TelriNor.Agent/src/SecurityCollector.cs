@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging;
 
 namespace TelriNor.Agent;
 
-public sealed class SecurityCollector(Outbox outbox, Microsoft.Extensions.Logging.ILogger<SecurityCollector> log) : BackgroundService
+public sealed class SecurityCollector(Outbox outbox, ILogger<SecurityCollector> log) : BackgroundService
 {
     public static AgentEvent? Map(string channel, int id, long record, DateTimeOffset time)
     {

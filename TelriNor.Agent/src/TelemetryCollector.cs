@@ -10,10 +10,10 @@ namespace TelriNor.Agent;
 public sealed class TelemetryCollector : BackgroundService
 {
     static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-    private Microsoft.Extensions.Logging.ILogger<TelemetryCollector> log;
+    private ILogger<TelemetryCollector> log;
     public const int MaxSerializedBytes = 120 * 1024;
     readonly WindowsInventory inventory = new();
-    public TelemetryCollector(Microsoft.Extensions.Logging.ILogger<TelemetryCollector> log) { this.log = log; }
+    public TelemetryCollector(ILogger<TelemetryCollector> log) { this.log = log; }
     /// <summary>
     /// The report is validated once, then trimmed until its JSON is at most 120 KiB: 32 programs at
     /// a time first, then 16 connections at a time.
@@ -42,7 +42,7 @@ public sealed class TelemetryCollector : BackgroundService
         var config = AgentState.Config();
         using var http = AgentState.Client(config.Server);
         http.Timeout = TimeSpan.FromSeconds(10);
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AgentState.Credential()!);
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AgentState.Credential());
         var softwareSent = DateTimeOffset.MinValue;
         var softwareAttempt = DateTimeOffset.MinValue;
         var unsupportedUntil = DateTimeOffset.MinValue;

@@ -24,11 +24,11 @@ public static class WindowsUpdateProbe
   // before to one minute after now, and counts where only one side is present. Counts of 300 and
   // 300 pass one by one but fail the sum check of 600 against 500.
   if(value is null||value.State is not ("partial" or "unavailable")||value.CapturedAt<now.AddMinutes(-2)||value.CapturedAt>now.AddMinutes(1)||value.SecurityUpdates.GetValueOrDefault(0)>MaxUpdates||value.OtherUpdates.GetValueOrDefault(0)>MaxUpdates||value.SecurityUpdates.HasValue!=value.OtherUpdates.HasValue||((value.SecurityUpdates+value.OtherUpdates)??0)>MaxUpdates)return null;
-  var report=new TelemetryReport(TelemetryProtocol.Version,null,null,null,value);if(!TelemetryProtocol.Valid(report,now))return null;
+  if(!TelemetryProtocol.Valid(new TelemetryReport(TelemetryProtocol.Version,null,null,null,value),now))return null;
   // An "unavailable" snapshot must carry no counts and no reboot flag, so the two states stay
   // distinct for the receiver.
   return value.State=="unavailable"&&(value.SecurityUpdates.HasValue||value.OtherUpdates.HasValue||value.RebootRequired.HasValue)?null:value;}catch(JsonException){return null;}}
- public static void RunToConsole(){var snap=ReadLocalCache();Console.WriteLine(JsonSerializer.Serialize(snap,Json));}
+ public static void RunToConsole(){Console.WriteLine(JsonSerializer.Serialize(ReadLocalCache(),Json));}
  static UpdateSnapshot ReadLocalCache()
  {if(!OperatingSystem.IsWindows())return Unavailable();var captured=DateTimeOffset.UtcNow;var deadline=Stopwatch.StartNew();dynamic? system=null,session=null,searcher=null,result=null,updates=null;bool? reboot=null;int security=0,other=0;
   // A failure to read the reboot flag leaves it null, and the update search still goes ahead.
@@ -68,7 +68,7 @@ public static class WindowsUpdateProbe
    // output fills a pipe. All three tasks share the 20-second limit.
    var stdout=ReadBoundedAsync(child.StandardOutput.BaseStream,limit.Token);var stderr=ReadBoundedAsync(child.StandardError.BaseStream,limit.Token);await Task.WhenAll(stdout,stderr,child.WaitForExitAsync(limit.Token));
    // Any exit code other than zero, or any byte on stderr, discards stdout even if it parses.
-   if(child.ExitCode!=0||stderr.Result.Length!=0)return Unavailable();var parsed=ParseBounded(stdout.Result,DateTimeOffset.UtcNow);if(parsed is null)return Unavailable();return parsed;
+   if(child.ExitCode!=0||stderr.Result.Length!=0)return Unavailable();return ParseBounded(stdout.Result,DateTimeOffset.UtcNow)??Unavailable();
   }catch(OperationCanceledException)when(!ct.IsCancellationRequested){return Unavailable();}
   catch(Exception ex)when(ex is IOException or InvalidDataException or System.ComponentModel.Win32Exception or InvalidOperationException or UnauthorizedAccessException){return Unavailable();}
   }finally{if(started){try{if(!child.HasExited){child.Kill(false);await child.WaitForExitAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(2));}}catch(Exception ex)when(ex is System.ComponentModel.Win32Exception or InvalidOperationException or TimeoutException){}}}
